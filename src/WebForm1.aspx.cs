@@ -87,16 +87,19 @@ namespace CommandWizard
                 // under the caller's Windows account because the connection string uses integrated
                 // security, while the first connection ran as the process identity.
                 WindowsImpersonationContext context = logonuser.Impersonate(); 
-
-                sqlConnection2 = new SqlConnection(sqlConnection1.ConnectionString);
-                sqlConnection2.Open();
-                sqlCommand2 = new SqlCommand("sp_databases", sqlConnection2);
+                try
+                {
+                    sqlConnection2 = new SqlConnection(sqlConnection1.ConnectionString);
+                    sqlConnection2.Open();
+                    sqlCommand2 = new SqlCommand("sp_databases", sqlConnection2);
                 
-                sqlReader2 = sqlCommand2.ExecuteReader();
-               
-                // Undo comes before reading, so rows are fetched as the process identity; the
-                // reader and sqlConnection2 are never closed.
-                context.Undo(); 
+                    sqlReader2 = sqlCommand2.ExecuteReader();
+                }
+                finally
+                {
+                    // Undo comes before reading, so rows are fetched as the process identity.
+                    context.Undo(); 
+                }
                
                 TextBox1.Text += "\n\nSystem Stored Prodecure sp_databases Results:\n=============================================";
                 sb.Remove(0,sb.Length);
@@ -112,6 +115,10 @@ namespace CommandWizard
             {
                 TextBox1.Text += "\nCommand Query Failed";
             }
+            // Closing each connection also closes its open readers.
+            sqlConnection1.Close();
+            if (sqlConnection2 != null)
+                sqlConnection2.Close();
 
 		}
 
